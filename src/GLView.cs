@@ -1,0 +1,60 @@
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+namespace TeldeTec;
+
+/// <summary>Legacy-OpenGL viewport control.</summary>
+partial class GLView : Control
+{
+    nint hdc, hrc;
+
+    public event Action? ContextReady;
+    public event Action? Render;
+    /// <summary>True when a multisampled pixel format was chosen.</summary>
+    public static bool Multisampled;
+
+    public GLView()
+    {
+        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.Selectable | ControlStyles.UserPaint | ControlStyles.Opaque, true);
+    }
+
+    protected override CreateParams CreateParams
+    {
+        get { var cp = base.CreateParams; cp.ClassStyle |= 0x20; return cp; } // CS_OWNDC
+    }
+
+    protected override void OnHandleCreated(EventArgs e)
+    {
+        base.OnHandleCreated(e);
+        hdc = GL.GetDC(Handle);
+        var pfd = new PFD
+        {
+            nSize = (ushort)Marshal.SizeOf<PFD>(), nVersion = 1,
+            dwFlags = 0x25, cColorBits = 32, cDepthBits = 24, cStencilBits = 8,
+        };
+        int fmt = 0;
+        try { fmt = MultisampleFormat(hdc); } catch { fmt = 0; }
+        Multisampled = fmt != 0;
+        if (fmt == 0) fmt = GL.ChoosePixelFormat(hdc, ref pfd);
+        GL.SetPixelFormat(hdc, fmt, ref pfd);
+        hrc = GL.wglCreateContext(hdc);
+        GL.wglMakeCurrent(hdc, hrc);
+        ContextReady?.Invoke();
+    }
+
+    protected override void OnPaintBackground(PaintEventArgs e) { }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        if (hrc == 0) return;
+        GL.wglMakeCurrent(hdc, hrc);
+        Render?.Invoke();
+        GL.SwapBuffers(hdc);
+    }
+
+    protected override bool IsInputKey(Keys keyData) => true;
+
+    [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Winapi)]
+    private delegate bool ChooseFormatARB(nint hdc, int[] iAttribs, float[] fAttribs, uint max, int[] formats, out uint count);
+}
