@@ -148,3 +148,13 @@ static class GL
 
     public static void V(V3 v) => glVertex3f(v.X, v.Y, v.Z);
 }
+
+[StructLayout(LayoutKind.Sequential)]
+public struct PFD
+{
+    public ushort nSize, nVersion;
+    public uint dwFlags;
+    public byte iPixelType, cColorBits, cRedBits, cRedShift, cGreenBits, cGreenShift, cBlueBits, cBlueShift, cAlphaBits, cAlphaShift,
+        cAccumBits, cAccumRedBits, cAccumGreenBits, cAccumBlueBits, cAccumAlphaBits, cDepthBits, cStencilBits, cAuxBuffers, iLayerType, bReserved;
+    public uint dwLayerMask, dwVisibleMask, dwDamageMask;
+}

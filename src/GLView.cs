@@ -57,4 +57,16 @@ partial class GLView : Control
 
     [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Winapi)]
     private delegate bool ChooseFormatARB(nint hdc, int[] iAttribs, float[] fAttribs, uint max, int[] formats, out uint count);
+
+    /// <summary>A 4x multisampled format through wglChoosePixelFormatARB, or 0 where the driver has none.</summary>
+    static int MultisampleFormat(nint dc)
+    {
+        var fp = GL.wglGetProcAddress("wglChoosePixelFormatARB");
+        if (fp == 0) return 0;
+        var choose = Marshal.GetDelegateForFunctionPointer<ChooseFormatARB>(fp);
+        // DRAW_TO_WINDOW, SUPPORT_OPENGL, DOUBLE_BUFFER, COLOR/DEPTH/STENCIL bits, SAMPLE_BUFFERS, SAMPLES
+        int[] a = [0x2001, 1, 0x2010, 1, 0x2011, 1, 0x2014, 32, 0x2022, 24, 0x2023, 8, 0x2041, 1, 0x2042, 4, 0];
+        var f = new int[1];
+        return choose(dc, a, [0], 1, f, out uint n) && n > 0 ? f[0] : 0;
+    }
 }

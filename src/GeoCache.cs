@@ -278,3 +278,12 @@ public static class GeoCache
         return tris;
     }
 }
+
+/// <summary>A part's final triangles (pos×3, normal×3, uv×3) with bounds and their GL lists.</summary>
+public class Geo
+{
+    public List<V3[]> Tris = null!;
+    public V3 Min, Max;
+    public int LastUsed;
+    public uint List, EdgeList;
+}

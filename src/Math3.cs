@@ -78,3 +78,25 @@ public static class M3
         return r;
     }
 }
+
+public record struct V3(float X, float Y, float Z)
+{
+    public float X = X, Y = Y, Z = Z;
+    public static readonly V3 Zero = new(0, 0, 0), Up = new(0, 1, 0);
+    public static V3 Axis(int i) { var v = Zero; v[i] = 1; return v; }
+    public float this[int i] { readonly get => i == 0 ? X : i == 1 ? Y : Z; set { if (i == 0) X = value; else if (i == 1) Y = value; else Z = value; } }
+    public static V3 operator +(V3 a, V3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+    public static V3 operator -(V3 a, V3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+    public static V3 operator -(V3 a) => new(-a.X, -a.Y, -a.Z);
+    public static V3 operator *(V3 a, float s) => new(a.X * s, a.Y * s, a.Z * s);
+    public static V3 operator *(float s, V3 a) => a * s;
+    public static V3 operator /(V3 a, float s) => new(a.X / s, a.Y / s, a.Z / s);
+    public static float Dot(V3 a, V3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
+    public static V3 Cross(V3 a, V3 b) => new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
+    public static V3 Mul(V3 a, V3 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z);
+    public static V3 Min(V3 a, V3 b) => new(MathF.Min(a.X, b.X), MathF.Min(a.Y, b.Y), MathF.Min(a.Z, b.Z));
+    public static V3 Max(V3 a, V3 b) => new(MathF.Max(a.X, b.X), MathF.Max(a.Y, b.Y), MathF.Max(a.Z, b.Z));
+    public readonly float Length => MathF.Sqrt(Dot(this, this));
+    public readonly V3 Normalized => Length > 0 ? this / Length : this;
+    public override readonly string ToString() => $"({X}, {Y}, {Z})";
+}

@@ -115,3 +115,6 @@ public class Part
         return true;
     }
 }
+
+public enum Shape { Block, Sphere, Cylinder, Wedge, Cone, Pyramid, CornerWedge, Hexagon, Dome, Torus, Tube, Stairs, Text, Mesh }
+public enum BendAxis { X, Z }

@@ -309,12 +309,13 @@ namespace TeldeTec
         public static uint Compile(List<V3[]> tris)
         {
             uint list = GL.glGenLists(1);
-            GL.glNewList(list, GL.GL_COMPILE);
-            GL.glBegin(GL.GL_TRIANGLES);
+            GL.glNewList(list, GL.COMPILE);
+            GL.glBegin(GL.TRIANGLES);
             foreach (var t in tris)
                 for (int i = 0; i < 3; i++)
                 {
                     GL.glNormal3f(t[3 + i].X, t[3 + i].Y, t[3 + i].Z);
+                    if (t.Length > 6) GL.glTexCoord2f(t[6 + i].X, t[6 + i].Y);
                     GL.V(t[i]);
                 }
             GL.glEnd();
@@ -327,8 +328,8 @@ namespace TeldeTec
         public static uint CompileLines(List<V3> pts)
         {
             uint list = GL.glGenLists(1);
-            GL.glNewList(list, GL.GL_COMPILE);
-            GL.glBegin(GL.GL_LINES);
+            GL.glNewList(list, GL.COMPILE);
+            GL.glBegin(GL.LINES);
             foreach (var p in pts) GL.V(p);
             GL.glEnd();
             GL.glEndList();
