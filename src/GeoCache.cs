@@ -36,6 +36,9 @@ public static class GeoCache
         }
     }
 
+    /// <summary>Forgets every GL list: they belonged to a context that is gone.</summary>
+    public static void Forget() { foreach (var g in cache.Values) g.List = g.EdgeList = 0; }
+
     static V3[] Scale(V3[] t, V3 s)
     {
         var o = new V3[6];

@@ -9,13 +9,13 @@ partial class MainForm
     readonly System.Windows.Forms.Timer autosave = new() { Interval = 60_000 };
     internal static string AutosaveFile => Path.Combine(Dir, "autosave.valnevo");
     const string Ext = ".valnevo";
-    /// <summary>Answers the dialogs in tests: null shows the real one.</summary>
+    /// <summary>Answers the dialogs in tests: null shows the real one (TestMode: answers No).</summary>
     internal Func<string, DialogResult>? Ask;
 
     void InitFiles()
     {
         autosave.Tick += (s, e) => Autosave();
-        autosave.Start();
+        if (!TestMode) autosave.Start();
         DragEnter += (s, e) => e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
         DragDrop += (s, e) => { foreach (var f in (string[])e.Data.GetData(DataFormats.FileDrop)) DropFile(f); };
         FormClosing += (s, e) => { if (!ConfirmDiscard()) e.Cancel = true; };
@@ -24,7 +24,7 @@ partial class MainForm
         Shown += (s, e) => { if (!TestMode) RecoverAutosave(); };
     }
 
-    DialogResult Message(string text, MessageBoxButtons b, string title = "TeldeTec") => Ask?.Invoke(text) ?? MessageBox.Show(this, text, title, b);
+    DialogResult Message(string text, MessageBoxButtons b, string title = "TeldeTec") => Ask?.Invoke(text) ?? (TestMode ? DialogResult.No : MessageBox.Show(this, text, title, b));
     void Error(string what, Exception e) => Message(L.T(what) + "\n" + e.Message, MessageBoxButtons.OK);
 
     // ---- edit ----
@@ -85,7 +85,7 @@ partial class MainForm
     /// <summary>"Save changes to your build?" while there are unsaved changes; false when the user cancels.</summary>
     internal bool ConfirmDiscard()
     {
-        if (!dirty || TestMode && Ask == null) return true;
+        if (!dirty) return true;
         var r = Message(L.T("Save changes to your build?"), MessageBoxButtons.YesNoCancel);
         return r == DialogResult.No || r == DialogResult.Yes && Save(false);
     }
@@ -132,7 +132,7 @@ partial class MainForm
     }
     internal void Autosave()
     {
-        if (!dirty || TestMode) return;
+        if (!dirty) return;
         try { Directory.CreateDirectory(Dir); File.WriteAllText(AutosaveFile, Serialize(parts)); } catch (IOException) { }
     }
     internal void RecoverAutosave()

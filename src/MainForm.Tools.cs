@@ -69,7 +69,8 @@ partial class MainForm
         bar.Items.AddRange([shapes, ddColor, ddMat, new ToolStripSeparator(), new ToolStripLabel(L.T("Grid")), grid, new ToolStripLabel(L.T("Rot")), rot]);
 
         Application.AddMessageFilter(altFilter);
-        view.MouseDown += ViewDown; view.MouseMove += ViewMove; view.MouseUp += ViewUp; view.MouseWheel += ViewWheel;
+        view.MouseDown += (s, e) => { view.Focus(); Press(e.Location, e.Button); };
+        view.MouseMove += (s, e) => Drag(e.Location, ModifierKeys); view.MouseUp += (s, e) => Release(e.Location, ModifierKeys); view.MouseWheel += ViewWheel;
         view.KeyDown += (s, e) => { held.Add(e.KeyCode); if (ViewKey(e.KeyData)) e.Handled = true; if (Fly != V3.Zero) fly.Start(); };
         view.KeyUp += (s, e) => held.Remove(e.KeyCode);
         view.LostFocus += (s, e) => held.Clear();
@@ -141,23 +142,22 @@ partial class MainForm
     /// <summary>A point on the ground in front of the camera.</summary>
     internal V3 Ahead() { var d = Fwd; var g = d.Y < -0.05f ? cam + d * (-cam.Y / d.Y) : cam + d * 20; return (g - cam).Length > 60 ? cam + new V3(d.X, 0, d.Z).Normalized * 20 : g; }
 
-    void ViewDown(object? s, MouseEventArgs e)
+    internal void Press(Point m, MouseButtons b)
     {
-        view.Focus();
-        down = last = e.Location; drag = e.Button;
-        if (e.Button != MouseButtons.Left) return;
-        grab = Handles().FirstOrDefault(h => Hit(h, e.Location));
+        down = last = m; drag = b;
+        if (b != MouseButtons.Left) return;
+        grab = Handles().FirstOrDefault(h => Hit(h, m));
         if (grab != null) { BeginEdit(tool.ToString()); grabStart = [.. sel.Select(p => p.Clone())]; grabCenter = Center(sel); return; }
-        if (tool == Tool.Place) { PlaceAt(e.Location); drag = MouseButtons.None; return; }
-        if (tool == Tool.Paint) { if (Pick(e.Location) is { } pp) { BeginEdit("Paint"); pp.Color = color; pp.Material = material; AfterEdit(); } drag = MouseButtons.None; return; }
+        if (tool == Tool.Place) { PlaceAt(m); drag = MouseButtons.None; return; }
+        if (tool == Tool.Paint) { if (Pick(m) is { } pp) { BeginEdit("Paint"); pp.Color = color; pp.Material = material; AfterEdit(); } drag = MouseButtons.None; return; }
     }
 
-    void ViewMove(object? s, MouseEventArgs e)
+    internal void Drag(Point e, Keys mods)
     {
-        int dx = e.X - last.X, dy = e.Y - last.Y; last = e.Location;
+        int dx = e.X - last.X, dy = e.Y - last.Y; last = e;
         if (drag == MouseButtons.Right) { yaw += dx * 0.3f; pitch = Math.Clamp(pitch - dy * 0.3f, -89, 89); view.Invalidate(); }
         else if (drag == MouseButtons.Middle) { float k = MathF.Max(2, (Center(parts) - cam).Length) * 0.0015f; cam += (UpV * dy - Right * dx) * k; view.Invalidate(); }
-        else if (drag == MouseButtons.Left && grab != null) DragHandle(e.Location);
+        else if (drag == MouseButtons.Left && grab != null) DragHandle(e, mods);
         else if (drag == MouseButtons.Left && (Math.Abs(e.X - down.X) > 4 || Math.Abs(e.Y - down.Y) > 4))
         {
             box = Rectangle.FromLTRB(Math.Min(down.X, e.X), Math.Min(down.Y, e.Y), Math.Max(down.X, e.X), Math.Max(down.Y, e.Y));
@@ -165,14 +165,14 @@ partial class MainForm
         }
     }
 
-    void ViewUp(object? s, MouseEventArgs e)
+    internal void Release(Point e, Keys mods)
     {
-        bool ctrl = (ModifierKeys & Keys.Control) != 0;
+        bool ctrl = (mods & Keys.Control) != 0;
         if (drag == MouseButtons.Left)
         {
-            if (grab != null) { if ((ModifierKeys & Keys.Alt) != 0) altFilter.Eat = true; grab = null; AfterEdit(); SetTool(tool); }
+            if (grab != null) { if ((mods & Keys.Alt) != 0) altFilter.Eat = true; grab = null; AfterEdit(); SetTool(tool); }
             else if (box is { } r) { BoxSelect(r, ctrl); box = null; SetTool(tool); }
-            else if (Pick(e.Location) is { } p) Select(ctrl ? sel.Contains(p) ? [.. sel.Where(x => x != p)] : [.. sel, p] : [p]);
+            else if (Pick(e) is { } p) Select(ctrl ? sel.Contains(p) ? [.. sel.Where(x => x != p)] : [.. sel, p] : [p]);
             else if (!ctrl) Select([]);
         }
         drag = MouseButtons.None;
@@ -255,10 +255,9 @@ partial class MainForm
         return l2 < 1e-4f ? 0 : V3.Dot(new V3(m.X - down.X, m.Y - down.Y, 0), sd) / l2;
     }
 
-    internal void DragHandle(Point m)
+    void DragHandle(Point m, Keys mods)
     {
-        if (grab == null) return;
-        bool ctrl = (ModifierKeys & Keys.Control) != 0, alt = (ModifierKeys & Keys.Alt) != 0;
+        bool ctrl = (mods & Keys.Control) != 0, alt = (mods & Keys.Alt) != 0;
         var h = grab;
         if (tool == Tool.Move)
         {

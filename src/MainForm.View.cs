@@ -56,7 +56,8 @@ partial class MainForm
             GL.glFogi(GL.FOG_MODE, (int)GL.LINEAR); GL.glFogf(GL.FOG_START, 80); GL.glFogf(GL.FOG_END, 300);
             GL.glPixelStorei(GL.PACK_ALIGNMENT, 4);
             // lists and textures of an earlier context are gone
-            tex.Clear(); textTex.Clear(); sphereList = 0;
+            tex.Clear(); textTex.Clear(); sphereList = 0; GeoCache.Forget();
+            foreach (var m in parts.Select(p => p.Mesh).OfType<MeshData>()) m.GlList = m.GlEdges = 0;
         };
         view.Render += Draw;
         view.Resize += (s, e) => view.Invalidate();

@@ -11,7 +11,7 @@ class Settings { public bool Light, Polish, Grid = true, Shadows = true, Wire; p
 partial class MainForm : Form
 {
     public static bool TestMode, NoInput;
-    internal static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TeldeTec");
+    internal static string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TeldeTec");
     internal static Settings S = new();
     internal List<Part> parts = [], sel = [];
     internal readonly List<UndoStep> undo = [], redo = [];
@@ -20,10 +20,10 @@ partial class MainForm : Form
     internal string? file;
     internal readonly GLView view = new() { Dock = DockStyle.Fill };
     readonly ListView explorer = new() { Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details, HeaderStyle = ColumnHeaderStyle.None, FullRowSelect = true, LabelEdit = true, HideSelection = false, BorderStyle = BorderStyle.None };
-    readonly ListBox history = new() { Dock = DockStyle.Fill, IntegralHeight = false, BorderStyle = BorderStyle.None };
+    internal readonly ListBox history = new() { Dock = DockStyle.Fill, IntegralHeight = false, BorderStyle = BorderStyle.None };
     internal readonly PropertyGrid props = new() { Dock = DockStyle.Fill, ToolbarVisible = false, HelpVisible = true };
-    readonly ToolStripStatusLabel stHint = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft }, stSel = new(), stCount = new(), stToast = new();
-    readonly MenuStrip menu = new();
+    internal readonly ToolStripStatusLabel stHint = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft }, stSel = new(), stCount = new(), stToast = new();
+    internal readonly MenuStrip menu = new();
     readonly ToolStrip bar = new() { GripStyle = ToolStripGripStyle.Hidden };
     readonly StatusStrip status = new();
     readonly SplitContainer split = new() { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel2 };
@@ -35,6 +35,7 @@ partial class MainForm : Form
         Text = "TeldeTec"; Size = new Size(1400, 860); KeyPreview = true; AllowDrop = true;
         KeyDown += (s, e) => { if (e.KeyCode == Keys.F12) { QuickShot(); e.Handled = true; } };
         explorer.Columns.Add("", 200);
+        explorer.Resize += (s, e) => explorer.Columns[0].Width = Math.Max(60, explorer.ClientSize.Width - 4);
         menu.RenderMode = bar.RenderMode = status.RenderMode = ToolStripRenderMode.System;
         var side = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 6, ColumnCount = 1 };
         foreach (var (h, c, pc) in new (string, Control, float)[] { ("EXPLORER", explorer, 35), ("PROPERTIES", props, 40), ("HISTORY  ·  click a step to go back", history, 25) })
@@ -127,12 +128,10 @@ partial class MainForm : Form
     {
         Color fg = Light ? Color.FromArgb(25, 25, 30) : Color.FromArgb(225, 228, 235), panel = Light ? Color.FromArgb(248, 248, 250) : Color.FromArgb(40, 43, 50);
         foreach (Control c in new Control[] { this, split, split.Panel2, explorer, history, menu, bar, status }.Concat(heads)) { c.BackColor = panel; c.ForeColor = fg; }
-        props.BackColor = props.ViewBackColor = props.HelpBackColor = props.LineColor = panel;
-        props.ViewForeColor = props.HelpForeColor = props.CategoryForeColor = fg;
         miDark.Checked = !Light; miLight.Checked = Light;
         view.Invalidate();
     }
-    void SetLanguage(bool polish)
+    internal void SetLanguage(bool polish)
     {
         if (S.Polish == polish) return;
         S.Polish = polish; SaveSettings();
