@@ -17,8 +17,9 @@ static class Win
     internal static string Temp() { var d = Path.Combine(Path.GetTempPath(), "tt-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
     internal static void Pump() { for (int i = 0; i < 4; i++) { Application.DoEvents(); Thread.Sleep(5); } }
     internal static Part Block(float x, float y = 1, float z = 0) => new() { Pos = new V3(x, y, z), Name = "B" + x };
+    internal static void Near(V3 e, V3 a) { Assert.Equal(e.X, a.X, 3); Assert.Equal(e.Y, a.Y, 3); Assert.Equal(e.Z, a.Z, 3); }
     internal static Point Px(this MainForm f, V3 p) => Point.Round(f.ToScreen(p));
-    internal static void Click(this MainForm f, V3 at, Keys mods = Keys.None) { var p = f.Px(at); f.Press(p, MouseButtons.Left); f.Release(p, mods); }
+    internal static void ClickAt(this MainForm f, V3 at, Keys mods = Keys.None) { var p = f.Px(at); f.Press(p, MouseButtons.Left); f.Release(p, mods); }
     /// <summary>Drags from a pixel by a screen vector.</summary>
     internal static void DragBy(this MainForm f, PointF from, PointF by, Keys mods = Keys.None)
     {
