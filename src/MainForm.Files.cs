@@ -100,7 +100,7 @@ partial class MainForm
     {
         try { SetBuild(Deserialize(File.ReadAllLines(path)), "Opened", path); }
         catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException) { Error("Could not open file:", new IOException(path + "\n" + e.Message)); return false; }
-        Remember(path); Focus(); Toast(L.T("Opened"));
+        Remember(path); FocusSelection(); Toast(L.T("Opened"));
         return true;
     }
     void Remember(string path)

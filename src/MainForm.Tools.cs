@@ -113,7 +113,7 @@ partial class MainForm
         {
             case >= Keys.D1 and <= Keys.D5: var t = (Tool)(k - Keys.D0); SetTool(tool == t ? Tool.None : t); return true;
             case Keys.Escape: SetTool(Tool.None); return true;
-            case Keys.F: Focus(); return true;
+            case Keys.F: FocusSelection(); return true;
             case Keys.Home: ResetCamera(); return true;
             case Keys.G: Toggle(ref S.Grid, miGrid); return true;
             case Keys.Z: Toggle(ref S.Wire, miWire); return true;
@@ -188,7 +188,7 @@ partial class MainForm
         view.Invalidate();
     }
 
-    internal new void Focus()
+    internal void FocusSelection()
     {
         var ps = sel.Count > 0 ? sel : parts;
         if (ps.Count == 0) { ResetCamera(); return; }
@@ -288,7 +288,7 @@ partial class MainForm
             for (int i = 0; i < sel.Count; i++) { sel[i].R = M3.Clean(M3.Mul(r, grabStart[i].R)); sel[i].Pos = grabCenter + M3.Apply(r, grabStart[i].Pos - grabCenter); }
             stHint.Text = $"{L.T("Rotating")} {deg:0}°";
         }
-        Changed();
+        StatusSel(); view.Invalidate();
     }
 
     void DrawTool()

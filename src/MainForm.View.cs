@@ -61,6 +61,7 @@ partial class MainForm
         };
         view.Render += Draw;
         view.Resize += (s, e) => view.Invalidate();
+        view.MouseEnter += (s, e) => { if (!NoInput) view.Focus(); }; // the wheel and the fly keys reach the viewport under the pointer
     }
 
     static float[] Mat4(V3 r, V3 u, V3 f, V3 t) => [r.X, u.X, -f.X, 0, r.Y, u.Y, -f.Y, 0, r.Z, u.Z, -f.Z, 0, -V3.Dot(r, t), -V3.Dot(u, t), V3.Dot(f, t), 1];

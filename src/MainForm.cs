@@ -19,7 +19,7 @@ partial class MainForm : Form
     bool trimmed, dirty, syncing;
     internal string? file;
     internal readonly GLView view = new() { Dock = DockStyle.Fill };
-    readonly ListView explorer = new() { Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details, HeaderStyle = ColumnHeaderStyle.None, FullRowSelect = true, LabelEdit = true, HideSelection = false, BorderStyle = BorderStyle.None };
+    readonly ListView explorer = new() { Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details, HeaderStyle = ColumnHeaderStyle.None, FullRowSelect = true, LabelEdit = true, BorderStyle = BorderStyle.None };
     internal readonly ListBox history = new() { Dock = DockStyle.Fill, IntegralHeight = false, BorderStyle = BorderStyle.None };
     internal readonly PropertyGrid props = new() { Dock = DockStyle.Fill, ToolbarVisible = false, HelpVisible = true };
     internal readonly ToolStripStatusLabel stHint = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft }, stSel = new(), stCount = new(), stToast = new();
@@ -103,7 +103,7 @@ partial class MainForm : Form
                 Sub("Language", M("English", () => SetLanguage(false)), M("Polski", () => SetLanguage(true))),
                 miGrid = M("Show grid", () => Toggle(ref S.Grid, miGrid), Keys.G), miShadows = M("Shadows", () => Toggle(ref S.Shadows, miShadows)),
                 miWire = M("Wireframe", () => Toggle(ref S.Wire, miWire), Keys.Z), miSide = M("Side panel", ToggleSide, Keys.Tab), new ToolStripSeparator(),
-                M("Focus selection", Focus, Keys.F), M("Reset camera", ResetCamera, Keys.Home)),
+                M("Focus selection", FocusSelection, Keys.F), M("Reset camera", ResetCamera, Keys.Home)),
             Sub("Insert", M("Sample house", InsertHouse), M("Model from file...", ImportDialog)),
             Sub("Help", M("Controls & shortcuts", ShowHelp, Keys.F1), M("About TeldeTec", () => MessageBox.Show(this, L.T("ABOUT"), L.T("About TeldeTec")))),
         ]);
@@ -115,7 +115,8 @@ partial class MainForm : Form
     void ShowHelp()
     {
         using var f = new Form { Text = L.T("TeldeTec — Controls"), Size = new Size(760, 640), StartPosition = FormStartPosition.CenterParent };
-        f.Controls.Add(new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, Text = L.T("HELP").Replace("\n", "\r\n"), Font = new Font(FontFamily.GenericMonospace, 10), ScrollBars = ScrollBars.Vertical });
+        var t = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, Text = L.T("HELP").Replace("\n", "\r\n"), Font = new Font(FontFamily.GenericMonospace, 10), ScrollBars = ScrollBars.Vertical };
+        f.Controls.Add(t); f.Shown += (s, e) => t.Select(0, 0);
         f.ShowDialog(this);
     }
 
@@ -128,6 +129,7 @@ partial class MainForm : Form
     {
         Color fg = Light ? Color.FromArgb(25, 25, 30) : Color.FromArgb(225, 228, 235), panel = Light ? Color.FromArgb(248, 248, 250) : Color.FromArgb(40, 43, 50);
         foreach (Control c in new Control[] { this, split, split.Panel2, explorer, history, menu, bar, status }.Concat(heads)) { c.BackColor = panel; c.ForeColor = fg; }
+        Changed();
         miDark.Checked = !Light; miLight.Checked = Light;
         view.Invalidate();
     }
@@ -153,8 +155,17 @@ partial class MainForm : Form
     {
         sel = [.. sel.Where(parts.Contains)];
         syncing = true;
-        explorer.BeginUpdate(); explorer.Items.Clear();
-        foreach (var p in parts) explorer.Items.Add(new ListViewItem(p.Name) { Selected = sel.Contains(p) });
+        // items are updated in place: rebuilding the list in its own click event would lose the click
+        explorer.BeginUpdate();
+        while (explorer.Items.Count > parts.Count) explorer.Items.RemoveAt(explorer.Items.Count - 1);
+        while (explorer.Items.Count < parts.Count) explorer.Items.Add("");
+        for (int i = 0; i < parts.Count; i++)
+        {
+            var it = explorer.Items[i]; bool on = sel.Contains(parts[i]);
+            it.Text = parts[i].Name; if (it.Selected != on) it.Selected = on;
+            // selected parts keep their own colors, so they stay visible while the list is not focused
+            it.BackColor = on ? Color.FromArgb(200, 120, 30) : explorer.BackColor; it.ForeColor = on ? Color.White : explorer.ForeColor;
+        }
         explorer.EndUpdate();
         history.BeginUpdate(); history.Items.Clear();
         history.Items.Add(trimmed ? L.T("(older steps)") : L.T(baseLabel));
@@ -250,7 +261,7 @@ partial class MainForm : Form
             _ => [.. House(V3.Zero), .. Garden()],
         };
         SetBuild(ps, n == 0 ? "Demo build" : "New build", null);
-        if (n > 0) Focus();
+        if (n > 0) FocusSelection();
     }
     void InsertHouse()
     {
