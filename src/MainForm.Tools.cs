@@ -84,7 +84,7 @@ partial class MainForm
     {
         tool = t;
         foreach (var kv in toolButtons) kv.Value.Checked = kv.Key == t;
-        stHint.Text = L.T(t switch
+        stHint.Text = L.T(t == Tool.None ? "No tool" : t.ToString()) + "   ·   " + L.T(t switch
         {
             Tool.Place => "Click to place  ·  pick a shape in the toolbar  ·  press 1 again to unequip",
             Tool.Move => "Drag the arrows to move along an axis  ·  drag empty space to box-select",

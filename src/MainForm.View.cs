@@ -224,10 +224,10 @@ partial class MainForm
     {
         GL.glEnable(GL.STENCIL_TEST); GL.glStencilFunc(GL.EQUAL, 0, 0xFF); GL.glStencilOp(GL.KEEP, GL.KEEP, GL.INCR);
         GL.glEnable(GL.BLEND); GL.glBlendFunc(GL.SRC_ALPHA, GL.ONE_MINUS_SRC_ALPHA); GL.glDepthMask(0);
-        GL.glPolygonOffset(-1, -1);
+        GL.glPolygonOffset(0, -2); // a slope factor would let far shadows win over the thin parts they lie under
         GL.glColor4f(0, 0, 0, Light ? 0.22f : 0.35f);
         float[] sh = [1, 0, 0, 0, -Sun.X / Sun.Y, 0, -Sun.Z / Sun.Y, 0, 0, 0, 1, 0, 0, 0.02f, 0, 1];
-        foreach (var p in parts.Where(p => !p.Locked && p.Alpha > 0.3f && p.Material != Material.Neon))
+        foreach (var p in parts.Where(p => p.Pos.Y + p.HalfExtentWorld(1) > 0.05f && p.Alpha > 0.3f && p.Material != Material.Neon)) // nothing under the ground casts one
         {
             GL.glPushMatrix(); GL.glMultMatrixf(sh); GL.glMultMatrixf(p.ModelMatrix()); CallPart(p, false); GL.glPopMatrix();
         }

@@ -149,7 +149,12 @@ partial class MainForm : Form
         if (undo.Count > 60) { undo.RemoveAt(0); trimmed = true; }
         redo.Clear();
     }
-    public void AfterEdit() { dirty = true; Changed(); }
+    public void AfterEdit()
+    {
+        dirty = true; Changed();
+        // a part that became, or stopped being, a text sign gets the other set of properties
+        if (IsHandleCreated && props.SelectedObjects.Length == sel.Count && sel.Where((p, i) => p.Shape == Shape.Text != props.SelectedObjects[i] is TextPartProps).Any()) BeginInvoke(new Action(SelChanged));
+    }
     /// <summary>Build, panels, title and viewport after any change.</summary>
     void Changed()
     {

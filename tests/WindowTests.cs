@@ -56,6 +56,9 @@ public class WindowTests
         Assert.Equal("Edit properties", f.undo[^1].Label);
         f.Undo(); f.Undo();
         Assert.Equal((2f, 70f), (f.parts[0].Size.X, f.parts[1].TextSize));
+        ((PartProps)f.props.SelectedObjects[0]).Shape = Shape.Text;
+        Win.Pump();
+        Assert.IsType<TextPartProps>(f.props.SelectedObjects[0]);
         f.Close();
     }
 
