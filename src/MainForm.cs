@@ -55,7 +55,8 @@ partial class MainForm : Form
         toastTimer.Tick += (s, e) => { toastTimer.Stop(); stToast.Text = ""; };
         InitView(); InitFiles();
         Load += (s, e) => split.SplitterDistance = Math.Max(100, split.Width - 300);
-        if (path != null) OpenFile(path); else { DemoScene(0); ResetCamera(); }
+        ResetCamera();
+        if (path != null) OpenFile(path); else DemoScene(0);
         ApplyTheme(); SelChanged();
     }
 
@@ -73,7 +74,7 @@ partial class MainForm : Form
     }
 
     // ---- menus ----
-    internal static string Keys2(Keys k) => string.Join("+", new[] { k.HasFlag(Keys.Control) ? L.T("Ctrl") : null, k.HasFlag(Keys.Shift) ? L.T("Shift") : null, (k & Keys.KeyCode) switch { Keys.Oemplus => "+", Keys.Next => "PageDown", var c => c.ToString() } }.Where(x => x != null));
+    internal static string Keys2(Keys k) => string.Join("+", new[] { k.HasFlag(Keys.Control) ? L.T("Ctrl") : null, k.HasFlag(Keys.Shift) ? L.T("Shift") : null, (k & Keys.KeyCode).ToString() }.Where(x => x != null));
     // a menu item; modifier shortcuts are real, single keys only shown (the viewport handles them, so they never fire while typing)
     static ToolStripMenuItem M(string key, Action a, Keys k = Keys.None)
     {

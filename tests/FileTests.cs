@@ -17,8 +17,7 @@ public class FileTests
         f.Nudge(V3.Up);
         Assert.True(f.Save(false, path));
         Assert.Equal("TeldeTec — house", f.Text);
-        var g = Win.Open();
-        Assert.True(g.OpenFile(path));
+        var g = new MainForm(path);                      // as started with the file on the command line
         Assert.Equal(MainForm.Serialize(f.parts), MainForm.Serialize(g.parts));
         Assert.Equal((path, "Opened"), (MainForm.S.Recent[0], g.history.Items[0]));
         f.Close(); g.Close();
