@@ -90,7 +90,7 @@ public static class Importer
 
     static List<ImportGroup> Ply(byte[] b)
     {
-        int end = IndexOf(b, "end_header\n");
+        int end = Encoding.ASCII.GetString(b, 0, Math.Min(b.Length, 65536)).IndexOf("end_header\n", StringComparison.Ordinal);
         if (!Encoding.ASCII.GetString(b, 0, Math.Min(4, b.Length)).StartsWith("ply") || end < 0) throw Bad("PLY: no \"ply\" header ending in end_header");
         var head = Encoding.ASCII.GetString(b, 0, end).Split('\n').Select(l => l.Trim().Split(' ')).ToList();
         bool bin = head.Any(h => h[0] == "format" && h[1] == "binary_little_endian");
@@ -137,12 +137,6 @@ public static class Importer
         return [.. groups.Values];
     }
 
-    static int IndexOf(byte[] b, string s)
-    {
-        var k = Encoding.ASCII.GetBytes(s);
-        for (int i = 0; i + k.Length <= Math.Min(b.Length, 65536); i++) if (b.Skip(i).Take(k.Length).SequenceEqual(k)) return i;
-        return -1;
-    }
 
     static List<ImportGroup> Gltf(string path)
     {
