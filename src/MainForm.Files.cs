@@ -166,10 +166,11 @@ partial class MainForm
 
     static readonly (string key, string ext, Action<string, List<Part>> write)[] Formats =
         [("Wavefront OBJ + MTL + textures", "obj", Exporter.Obj), ("glTF binary", "glb", Exporter.Glb), ("STL for 3D printing", "stl", Exporter.Stl), ("PLY with colors", "ply", Exporter.Ply)];
+    bool Empty(List<Part> ps) { if (ps.Count == 0) Message(L.T("There is nothing to export yet — place some parts first."), MessageBoxButtons.OK, L.T("Export")); return ps.Count == 0; }
     void ExportDialog()
     {
         var ps = miSelOnly.Checked && sel.Count > 0 ? sel : parts;
-        if (ps.Count == 0) { Message(L.T("There is nothing to export yet — place some parts first."), MessageBoxButtons.OK, L.T("Export")); return; }
+        if (Empty(ps)) return;
         using var d = new SaveFileDialog { Title = L.T(ps == sel ? "Export selection" : "Export whole build"), Filter = string.Join("|", Formats.Select(f => $"{L.T(f.key)} (*.{f.ext})|*.{f.ext}")),
             FileName = file != null ? Path.GetFileNameWithoutExtension(file) : L.T("MyBuild") };
         if (d.ShowDialog(this) == DialogResult.OK) Export(d.FileName, d.FilterIndex - 1, miSelOnly.Checked);
@@ -177,7 +178,7 @@ partial class MainForm
     internal bool Export(string path, int format, bool selOnly)
     {
         var ps = selOnly && sel.Count > 0 ? sel : parts;
-        if (ps.Count == 0) { Message(L.T("There is nothing to export yet — place some parts first."), MessageBoxButtons.OK, L.T("Export")); return false; }
+        if (Empty(ps)) return false;
         try { Formats[format].write(path, ps); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Runtime.InteropServices.ExternalException) { Error("Export failed", e); return false; }
         Toast(L.T("Exported") + " " + Path.GetFileName(path));

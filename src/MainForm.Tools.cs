@@ -224,7 +224,7 @@ partial class MainForm
         var c = Center(sel); var p0 = sel[0];
         float len = (c - cam).Length * 0.12f;
         for (int a = 0; a < 3; a++)
-            if (tool == Tool.Move) { var dir = V3.Axis(a); hs.Add(new Handle { Axis = a, Sign = 1, Dir = dir, A = V(ToScreen(c)), B = V(ToScreen(c + dir * len)) }); }
+            if (tool == Tool.Move) { var dir = V3.Axis(a); hs.Add(new Handle { Axis = a, Sign = 1, Dir = dir, A = V(ToScreen(c)), B = V(ToScreen(c + dir * len)), Radius = len }); }
             else if (tool == Tool.Rotate) { var dir = V3.Axis(a); hs.Add(new Handle { Axis = a, Sign = 0, Dir = dir, A = V(ToScreen(c)), Radius = len }); }
             else for (int sg = -1; sg <= 1; sg += 2)
                 {
@@ -234,11 +234,9 @@ partial class MainForm
         return hs;
     }
     static V3 V(PointF p) => new(p.X, p.Y, 0);
-    List<PointF> Ring(Handle h, V3 c)
-    {
-        var a = V3.Axis((h.Axis + 1) % 3); var b = V3.Axis((h.Axis + 2) % 3);
-        return [.. Enumerable.Range(0, 49).Select(i => ToScreen(c + (a * MathF.Cos(i * MathF.PI / 24) + b * MathF.Sin(i * MathF.PI / 24)) * h.Radius))];
-    }
+    /// <summary>Point i of 48 on a rotate ring around c.</summary>
+    static V3 RingPt(Handle h, V3 c, int i) => c + (V3.Axis((h.Axis + 1) % 3) * MathF.Cos(i * MathF.PI / 24) + V3.Axis((h.Axis + 2) % 3) * MathF.Sin(i * MathF.PI / 24)) * h.Radius;
+    List<PointF> Ring(Handle h, V3 c) => [.. Enumerable.Range(0, 49).Select(i => ToScreen(RingPt(h, c, i)))];
     static float SegDist(V3 p, V3 a, V3 b) { var ab = b - a; float t = ab.Length < 1e-3f ? 0 : Math.Clamp(V3.Dot(p - a, ab) / V3.Dot(ab, ab), 0, 1); return (p - (a + ab * t)).Length; }
     internal bool Hit(Handle h, Point m)
     {
@@ -301,16 +299,15 @@ partial class MainForm
             GL.glLineWidth(grab?.Same(h) == true ? 4 : 3);
             if (tool == Tool.Move)
             {
-                float len = (c - cam).Length * 0.12f;
+                float len = h.Radius;
                 GL.glBegin(GL.LINES); GL.V(c); GL.V(c + h.Dir * len); GL.glEnd();
                 var side = V3.Cross(h.Dir, Fwd).Normalized * (len * 0.08f);
                 GL.glBegin(GL.TRIANGLES); GL.V(c + h.Dir * (len * 1.2f)); GL.V(c + h.Dir * len + side); GL.V(c + h.Dir * len - side); GL.glEnd();
             }
             else if (tool == Tool.Rotate)
             {
-                var a = V3.Axis((h.Axis + 1) % 3); var b = V3.Axis((h.Axis + 2) % 3);
                 GL.glBegin(GL.LINE_LOOP);
-                for (int i = 0; i < 48; i++) GL.V(c + (a * MathF.Cos(i * MathF.PI / 24) + b * MathF.Sin(i * MathF.PI / 24)) * h.Radius);
+                for (int i = 0; i < 48; i++) GL.V(RingPt(h, c, i));
                 GL.glEnd();
             }
             else
