@@ -52,7 +52,7 @@ partial class MainForm
         ddMat = new ToolStripDropDownButton(L.T("Material")) { ToolTipText = L.T("Material for new parts (also applies to the selection)") };
         foreach (var g in Materials.Info.GroupBy(kv => kv.Value.Group).OrderBy(g => g.Key))
         {
-            var sub = new ToolStripMenuItem(L.Name(g.Key));
+            var sub = new ToolStripMenuItem(L.Name(g.Key).Replace("&", "&&"));
             foreach (var kv in g.OrderBy(kv => kv.Key)) sub.DropDownItems.Add(L.Name(kv.Key), Swatch(kv.Value.Natural), (o, e) => SetMaterial(kv.Key));
             ddMat.DropDownItems.Add(sub);
         }
@@ -92,7 +92,7 @@ partial class MainForm
             Tool.Rotate => "Drag a ring to rotate",
             Tool.Paint => "Click parts to paint them with the current color & material",
             _ => "Click to select  ·  drag to box-select  ·  RMB look  ·  WASD fly  ·  Wheel zoom  ·  F1 help",
-        });
+        }).Replace("&", "&&");
         view.Invalidate();
     }
     internal void SetColor(Color c)
@@ -140,7 +140,7 @@ partial class MainForm
     internal V3 Center(List<Part> ps) => ps.Count == 0 ? V3.Zero : ps.Aggregate(V3.Zero, (a, p) => a + p.Pos) / ps.Count;
     float Snap(float v, float step) => step > 0 ? MathF.Round(v / step) * step : v;
     /// <summary>A point on the ground in front of the camera.</summary>
-    internal V3 Ahead() { var d = Fwd; var g = d.Y < -0.05f ? cam + d * (-cam.Y / d.Y) : cam + d * 20; return (g - cam).Length > 60 ? cam + new V3(d.X, 0, d.Z).Normalized * 20 : g; }
+    internal V3 Ahead() { var d = Fwd; var g = d.Y < -0.05f ? cam + d * (-cam.Y / d.Y) : cam + d * 20; return (g - cam).Length > 60 ? new V3(cam.X, 0, cam.Z) + new V3(d.X, 0, d.Z).Normalized * 20 : g; }
 
     internal void Press(Point m, MouseButtons b)
     {
@@ -180,7 +180,7 @@ partial class MainForm
     internal void BoxSelect(Rectangle r, bool add) =>
         Select([.. (add ? sel : []).Union(parts.Where(p => !p.Locked && V3.Dot(p.Pos - cam, Fwd) > 0 && r.Contains(Point.Round(ToScreen(p.Pos)))))]);
 
-    void ViewWheel(object? s, MouseEventArgs e)
+    internal void ViewWheel(object? s, MouseEventArgs e)
     {
         var d = RayDir(e.Location);
         float dist = Pick(cam, d, out float t, out _, true) != null ? t : 30;

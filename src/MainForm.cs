@@ -78,11 +78,11 @@ partial class MainForm : Form
     // a menu item; modifier shortcuts are real, single keys only shown (the viewport handles them, so they never fire while typing)
     static ToolStripMenuItem M(string key, Action a, Keys k = Keys.None)
     {
-        var m = new ToolStripMenuItem(L.T(key), null, (s, e) => a());
+        var m = new ToolStripMenuItem(L.T(key).Replace("&", "&&"), null, (s, e) => a());
         if (k != Keys.None) { m.ShortcutKeyDisplayString = Keys2(k); if ((k & (Keys.Control | Keys.Alt)) != 0 || k is Keys.F1 or Keys.F12) m.ShortcutKeys = k; }
         return m;
     }
-    static ToolStripMenuItem Sub(string key, params ToolStripItem[] items) { var m = new ToolStripMenuItem(L.T(key)); m.DropDownItems.AddRange(items); return m; }
+    static ToolStripMenuItem Sub(string key, params ToolStripItem[] items) { var m = new ToolStripMenuItem(L.T(key).Replace("&", "&&")); m.DropDownItems.AddRange(items); return m; }
     ToolStripMenuItem miRecent, miSelOnly, miGrid, miShadows, miWire, miSide, miDark, miLight;
 
     void BuildMenus()
@@ -269,7 +269,7 @@ partial class MainForm : Form
         SetBuild(ps, n == 0 ? "Demo build" : "New build", null);
         if (n > 0) FocusSelection();
     }
-    void InsertHouse()
+    internal void InsertHouse()
     {
         var at = Ahead();
         BeginEdit("Insert house");

@@ -60,6 +60,26 @@ public class FileTests
     }
 
     [Fact]
+    public void SampleHouseAndImportLandOnTheGroundAhead()
+    {
+        var (f, _) = Open(Win.Block(-150), Win.Block(150));
+        f.FocusSelection();                              // the camera frames the whole build from high up
+        f.InsertHouse();
+        Assert.Equal(16, f.parts.Count);
+        Assert.Equal(f.parts.Skip(2), f.sel);
+        Assert.Equal(["New build", "Insert house"], f.history.Items.Cast<string>());
+        Assert.Equal(0, f.sel.Min(p => p.Pos.Y - p.HalfExtentWorld(1)), 3);
+        Assert.True(V3.Dot(f.Center(f.sel) - f.cam, f.Fwd) > 0);
+        var path = Path.Combine(Win.Temp(), "small.stl");
+        File.WriteAllText(path, "solid x\nfacet normal 0 0 1\nouter loop\nvertex 0 0 0\nvertex 2 0 0\nvertex 0 2 0\nendloop\nendfacet\nendsolid\n");
+        f.Import(path);
+        var m = f.sel.Single();
+        Assert.Equal(0, m.Pos.Y - m.Size.Y / 2, 3);
+        Assert.True(V3.Dot(m.Pos - f.cam, f.Fwd) > 0);
+        f.Close();
+    }
+
+    [Fact]
     public void ExportOfTheSelectionOnly()
     {
         var (f, _) = Open(Win.Block(0), new Part { Shape = Shape.Sphere, Pos = new V3(5, 1, 0) });

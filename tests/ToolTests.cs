@@ -107,4 +107,33 @@ public class ToolTests
         Assert.Equal(2, f.sel.Count);
         f.Close();
     }
+
+    [Fact]
+    public void CameraMovesAndViewKeysToggle()
+    {
+        var f = Win.Open(Win.Block(0), Win.Block(8, 1, -6));
+        f.ViewKey(Keys.Home);
+        Win.Near(new V3(16, 14, 26), f.cam);
+        // the wheel zooms toward the part under the cursor: it stays there, 15% nearer
+        var at = f.Px(new V3(0, 2, 0));
+        f.Pick(f.cam, f.RayDir(at), out float t0, out _, true);
+        f.ViewWheel(null, new MouseEventArgs(MouseButtons.None, 0, at.X, at.Y, 120));
+        Assert.Same(f.parts[0], f.Pick(f.cam, f.RayDir(at), out float t1, out _, true));
+        Assert.Equal(t0 * 0.85f, t1, 2);
+        var (cam, yaw, pitch) = (f.cam, f.yaw, f.pitch);
+        f.Press(at, MouseButtons.Right); f.Drag(new Point(at.X + 100, at.Y - 50), Keys.None); f.Release(at, Keys.None);
+        Assert.Equal(cam, f.cam); Assert.Equal(yaw + 30, f.yaw, 3); Assert.Equal(pitch + 15, f.pitch, 3);
+        var fwd = f.Fwd; var x = f.ToScreen(f.parts[0].Pos).X;
+        f.Press(at, MouseButtons.Middle); f.Drag(new Point(at.X + 60, at.Y), Keys.None); f.Release(at, Keys.None);
+        Assert.Equal(fwd, f.Fwd);
+        Assert.True(f.ToScreen(f.parts[0].Pos).X > x + 20);
+        f.Select([f.parts[1]]); f.ViewKey(Keys.F);
+        var c = f.ToScreen(f.parts[1].Pos);
+        Assert.Equal(f.view.Width / 2f, c.X, 1); Assert.Equal(f.view.Height / 2f, c.Y, 1);
+        var (grid, wire, w) = (MainForm.S.Grid, MainForm.S.Wire, f.view.Width);
+        f.ViewKey(Keys.G); f.ViewKey(Keys.Z); f.ViewKey(Keys.Tab); Win.Pump();
+        Assert.Equal((!grid, !wire), (MainForm.S.Grid, MainForm.S.Wire));
+        Assert.True(f.view.Width > w + 200);
+        f.Close();
+    }
 }
