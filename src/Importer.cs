@@ -175,8 +175,30 @@ public static class Importer
                 }
             return res;
         }
+        // each mesh where the scene's nodes put it (row-major 3x3 and a move, parents first); a file without nodes keeps its meshes as they stand
+        var inst = new List<(JsonElement m, float[] rm, V3 tm)>();
+        void Walk(int ni, float[] pm, V3 pt)
+        {
+            var nd = A("nodes")[ni]; float[] rm; V3 tm;
+            float[] F(string k, params float[] d) => nd.TryGetProperty(k, out var a) ? [.. a.EnumerateArray().Select(x => x.GetSingle())] : d;
+            if (nd.TryGetProperty("matrix", out _)) { var f = F("matrix"); rm = [f[0], f[4], f[8], f[1], f[5], f[9], f[2], f[6], f[10]]; tm = new V3(f[12], f[13], f[14]); }
+            else
+            {
+                float[] q = F("rotation", 0, 0, 0, 1), sc = F("scale", 1, 1, 1), tr = F("translation", 0, 0, 0); float x = q[0], y = q[1], z = q[2], w = q[3];
+                rm = [(1 - 2 * (y * y + z * z)) * sc[0], 2 * (x * y - z * w) * sc[1], 2 * (x * z + y * w) * sc[2],
+                    2 * (x * y + z * w) * sc[0], (1 - 2 * (x * x + z * z)) * sc[1], 2 * (y * z - x * w) * sc[2],
+                    2 * (x * z - y * w) * sc[0], 2 * (y * z + x * w) * sc[1], (1 - 2 * (x * x + y * y)) * sc[2]];
+                tm = new V3(tr[0], tr[1], tr[2]);
+            }
+            rm = M3.Mul(pm, rm); tm = M3.Apply(pm, tm) + pt;
+            if (nd.TryGetProperty("mesh", out var mi)) inst.Add((A("meshes")[mi.GetInt32()], rm, tm));
+            if (nd.TryGetProperty("children", out var ch)) foreach (var c in ch.EnumerateArray()) Walk(c.GetInt32(), rm, tm);
+        }
+        if (!r.TryGetProperty("nodes", out var nodes)) inst.AddRange(A("meshes").EnumerateArray().Select(m => (m, M3.Identity(), V3.Zero)));
+        else if (r.TryGetProperty("scenes", out var scs)) { if (scs[r.TryGetProperty("scene", out var si) ? si.GetInt32() : 0].TryGetProperty("nodes", out var sn)) foreach (var n in sn.EnumerateArray()) Walk(n.GetInt32(), M3.Identity(), V3.Zero); }
+        else foreach (var ni in Enumerable.Range(0, nodes.GetArrayLength()).Except(nodes.EnumerateArray().SelectMany(n => n.TryGetProperty("children", out var c) ? c.EnumerateArray().Select(x => x.GetInt32()) : []))) Walk(ni, M3.Identity(), V3.Zero);
         var gs = new List<ImportGroup>();
-        foreach (var m in A("meshes").EnumerateArray())
+        foreach (var (m, rm, tm) in inst)
             foreach (var pr in m.GetProperty("primitives").EnumerateArray())
             {
                 var pos = Acc(pr.GetProperty("attributes").GetProperty("POSITION").GetInt32(), out _);
@@ -184,8 +206,9 @@ public static class Importer
                 var g = new ImportGroup { Name = m.TryGetProperty("name", out var nm) ? nm.GetString() : "Model" };
                 if (pr.TryGetProperty("material", out var mi) && A("materials")[mi.GetInt32()].TryGetProperty("pbrMetallicRoughness", out var pbr) && pbr.TryGetProperty("baseColorFactor", out var bc))
                     g.Color = Color.FromArgb(B(bc[0].GetSingle()), B(bc[1].GetSingle()), B(bc[2].GetSingle()));
+                if (V3.Dot(M3.Col(rm, 0), V3.Cross(M3.Col(rm, 1), M3.Col(rm, 2))) < 0) Array.Reverse(ix); // a mirroring node turns the winding
                 foreach (int k in ix)
-                    g.Tri.Add(3 * k + 2 < pos.Length ? new V3((float)pos[3 * k], (float)pos[3 * k + 1], (float)pos[3 * k + 2]) : throw Bad($"glTF: index {k} is past the {pos.Length / 3} positions"));
+                    g.Tri.Add(3 * k + 2 < pos.Length ? M3.Apply(rm, new V3((float)pos[3 * k], (float)pos[3 * k + 1], (float)pos[3 * k + 2])) + tm : throw Bad($"glTF: index {k} is past the {pos.Length / 3} positions"));
                 gs.Add(g);
             }
         return gs;

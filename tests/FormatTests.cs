@@ -34,6 +34,26 @@ public class FormatTests
     }
 
     [Fact]
+    public void GltfNodesPlaceAndRepeatTheirMeshes()
+    {
+        var f = new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0, 5, 5, 5, 6, 5, 5, 5, 6, 5 };
+        var uri = "data:application/octet-stream;base64," + Convert.ToBase64String([.. f.SelectMany(BitConverter.GetBytes)]);
+        var path = Path.Combine(Dir(), "n.gltf");
+        File.WriteAllText(path, $$$"""
+            {"scene":0,"scenes":[{"nodes":[0,1,3]}],"nodes":[{"mesh":0,"translation":[10,0,0]},{"children":[2],"scale":[2,2,2],"rotation":[0,0.70710678,0,0.70710678]},{"mesh":0,"translation":[0,0,1]},{"mesh":0,"matrix":[-1,0,0,0,0,1,0,0,0,0,1,0,0,0,3,1]}],
+            "meshes":[{"primitives":[{"attributes":{"POSITION":0}}]},{"primitives":[{"attributes":{"POSITION":1}}]}],"accessors":[{"bufferView":0,"componentType":5126,"count":3,"type":"VEC3"},{"bufferView":0,"byteOffset":36,"componentType":5126,"count":3,"type":"VEC3"}],
+            "bufferViews":[{"buffer":0,"byteLength":72}],"buffers":[{"byteLength":72,"uri":"{{{uri}}}"}]}
+            """);
+        var gs = Importer.Load(path); // mesh 1 is in no node: not imported
+        void Is(V3 want, V3 got) => Assert.True((want - got).Length < 1e-5f, $"{want} != {got}");
+        Assert.Equal(3, gs.Count);
+        Is(new V3(11, 0, 0), gs[0].Tri[1]);
+        Is(new V3(2, 0, 0), gs[1].Tri[0]); Is(new V3(2, 0, -2), gs[1].Tri[1]); Is(new V3(2, 2, 0), gs[1].Tri[2]);
+        var t = gs[2].Tri; // mirrored: the winding turns so the face still looks along +Z
+        Assert.True(V3.Cross(t[1] - t[0], t[2] - t[0]).Z > 0 && t.All(v => v.X <= 0 && v.Z == 3));
+    }
+
+    [Fact]
     public void ValnevoKeepsEveryField()
     {
         var ps = Build();
