@@ -74,12 +74,12 @@ partial class MainForm : Form
     }
 
     // ---- menus ----
-    internal static string Keys2(Keys k) => string.Join("+", new[] { k.HasFlag(Keys.Control) ? L.T("Ctrl") : null, k.HasFlag(Keys.Shift) ? L.T("Shift") : null, (k & Keys.KeyCode).ToString() }.Where(x => x != null));
+    internal static string ShortcutText(Keys k) => string.Join("+", new[] { k.HasFlag(Keys.Control) ? L.T("Ctrl") : null, k.HasFlag(Keys.Shift) ? L.T("Shift") : null, (k & Keys.KeyCode).ToString() }.Where(x => x != null));
     // a menu item; modifier shortcuts are real, single keys only shown (the viewport handles them, so they never fire while typing)
     static ToolStripMenuItem M(string key, Action a, Keys k = Keys.None)
     {
         var m = new ToolStripMenuItem(L.T(key).Replace("&", "&&"), null, (s, e) => a());
-        if (k != Keys.None) { m.ShortcutKeyDisplayString = Keys2(k); if ((k & (Keys.Control | Keys.Alt)) != 0 || k is Keys.F1 or Keys.F12) m.ShortcutKeys = k; }
+        if (k != Keys.None) { m.ShortcutKeyDisplayString = ShortcutText(k); if ((k & (Keys.Control | Keys.Alt)) != 0 || k is Keys.F1 or Keys.F12) m.ShortcutKeys = k; }
         return m;
     }
     static ToolStripMenuItem Sub(string key, params ToolStripItem[] items) { var m = new ToolStripMenuItem(L.T(key).Replace("&", "&&")); m.DropDownItems.AddRange(items); return m; }

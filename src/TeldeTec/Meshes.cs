@@ -125,14 +125,14 @@ namespace TeldeTec
 
                 case Shape.Sphere:
                 {
-                    const int stacks = 32, slices = 20;
+                    const int slices = 32, stacks = 20;
                     V3 pt(int i, int j)
                     {
-                        float th = MathF.PI * i / slices, ph = 2 * MathF.PI * j / stacks;
+                        float th = MathF.PI * i / stacks, ph = 2 * MathF.PI * j / slices;
                         return new V3(MathF.Sin(th) * MathF.Cos(ph), MathF.Cos(th), MathF.Sin(th) * MathF.Sin(ph));
                     }
-                    for (int i = 0; i < slices; i++)
-                    for (int j = 0; j < stacks; j++)
+                    for (int i = 0; i < stacks; i++)
+                    for (int j = 0; j < slices; j++)
                     {
                         var a = pt(i, j); var b = pt(i, j + 1); var c = pt(i + 1, j); var d = pt(i + 1, j + 1);
                         m.Add(new[] { a * H, c * H, d * H, a, c, d });
@@ -142,26 +142,26 @@ namespace TeldeTec
                 }
                 case Shape.Dome:
                 {
-                    const int st = 32, sl = 12;
+                    const int sl = 32, st = 12;
                     V3 pt(int i, int j, float scale)
                     {
-                        float th = MathF.PI * 0.5f * i / sl, ph = 2 * MathF.PI * j / st;
+                        float th = MathF.PI * 0.5f * i / st, ph = 2 * MathF.PI * j / sl;
                         return P(scale * MathF.Sin(th) * MathF.Cos(ph), -H + MathF.Cos(th), scale * MathF.Sin(th) * MathF.Sin(ph));
                     }
                     V3 nrm(int i, int j)
                     {
-                        float th = MathF.PI * 0.5f * i / sl, ph = 2 * MathF.PI * j / st;
+                        float th = MathF.PI * 0.5f * i / st, ph = 2 * MathF.PI * j / sl;
                         return P(2 * MathF.Sin(th) * MathF.Cos(ph), MathF.Cos(th), 2 * MathF.Sin(th) * MathF.Sin(ph)).Normalized;
                     }
-                    for (int i = 0; i < sl; i++)
-                    for (int j = 0; j < st; j++)
+                    for (int i = 0; i < st; i++)
+                    for (int j = 0; j < sl; j++)
                     {
                         var p00 = pt(i, j, H); var p10 = pt(i + 1, j, H); var p11 = pt(i + 1, j + 1, H); var p01 = pt(i, j + 1, H);
                         m.Add(new[] { p00, p10, p11, nrm(i, j), nrm(i + 1, j), nrm(i + 1, j + 1) });
                         m.Add(new[] { p00, p11, p01, nrm(i, j), nrm(i + 1, j + 1), nrm(i, j + 1) });
                     }
-                    for (int j = 0; j < st; j++)
-                        Tri(m, inner, P(0, -H, 0), pt(sl, j, H), pt(sl, j + 1, H));
+                    for (int j = 0; j < sl; j++)
+                        Tri(m, inner, P(0, -H, 0), pt(st, j, H), pt(st, j + 1, H));
                     break;
                 }
 
