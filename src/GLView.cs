@@ -55,7 +55,7 @@ partial class GLView : Control
 
     protected override bool IsInputKey(Keys keyData) => true;
 
-    [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Winapi)]
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
     private delegate bool ChooseFormatARB(nint hdc, int[] iAttribs, float[] fAttribs, uint max, int[] formats, out uint count);
 
     /// <summary>A 4x multisampled format through wglChoosePixelFormatARB, or 0 where the driver has none.</summary>

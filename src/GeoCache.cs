@@ -25,7 +25,7 @@ public static class GeoCache
     }
 
     /// <summary>Drops entries unused for 120 frames once 500 or more are cached; deleteList frees their GL lists.</summary>
-    public static void Trim(System.Action<uint> deleteList)
+    public static void Trim(Action<uint> deleteList)
     {
         if (cache.Count < 500) return;
         foreach (var kv in cache.Where(kv => kv.Value.LastUsed < Frame - 120).ToList())

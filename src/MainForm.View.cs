@@ -247,7 +247,7 @@ partial class MainForm
         using var o = new Bitmap(w, h, PixelFormat.Format24bppRgb); // drop alpha: GL's is not meant for the image
         using (var g = Graphics.FromImage(o)) g.DrawImage(b, 0, 0, w, h);
         try { o.Save(path, ImageFormat.Png); ShotSaved?.Invoke(path, null); }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Runtime.InteropServices.ExternalException) { ShotSaved?.Invoke(path, e); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ExternalException) { ShotSaved?.Invoke(path, e); }
     }
     Action<string, Exception?>? ShotSaved;
 }

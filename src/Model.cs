@@ -36,9 +36,8 @@ public class Part
 
     public Part Clone()
     {
-        var p = (Part)MemberwiseClone()!;          // keeps Mesh reference
-        p = Fix(p);
-        return p;
+        var p = (Part)MemberwiseClone();          // keeps Mesh reference
+        return Fix(p);
     }
 
     private Part Fix(Part c) { c.R = (float[])R.Clone(); return c; }

@@ -57,8 +57,7 @@ static class Program
         bool miss = !rnd.Raycast(new V3(1.49f, 5, 0.99f), new V3(0, -1, 0), out _, out _);
         log.AppendLine($"rounded corner empty={miss} tris={rnd.Geo.Tris.Count}");
 
-        var u = new Valnevo();
-        log.AppendLine("roundtrip=" + u.Check(ps));
+        log.AppendLine("roundtrip=" + new Valnevo().Check(ps));
         // average luminance of every material's surface generator
         foreach (Material m in Enum.GetValues(typeof(Material)))
         {
@@ -142,11 +141,8 @@ static class Program
     {
         public string Check(List<Part> ps)
         {
-            var m = typeof(MainForm).GetMethod("Serialize", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
-            var dz = typeof(MainForm).GetMethod("Deserialize", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
-            string txt = (string)m.Invoke(null, new object[] { ps })!;
-            var back = (List<Part>)dz.Invoke(null, new object[] { txt.Split('\n') })!;
-            ps.First(p => p.Name == "Bent");
+            string txt = MainForm.Serialize(ps);
+            var back = MainForm.Deserialize(txt.Split('\n'));
             var b = back.First(p => p.Name == "Bent");
             return $"{back.Count}/{ps.Count} bend={b.Bend} round={back.First(p => p.Name == "Rounded").Round}";
         }

@@ -285,7 +285,7 @@ namespace TeldeTec
                     // store each edge under one canonical direction only, so a
                     // mesh whose triangles all wind the same way doesn't count
                     // an edge once per adjacent triangle and trip the seam check
-                    if (kp.CompareTo(kq) > 0) { var kt = kq; kq = kp; kp = kt; var pt = q; q = p; p = pt; }
+                    if (kp.CompareTo(kq) > 0) { (kp, kq) = (kq, kp); (p, q) = (q, p); }
                     if (kp.Equals(kq)) continue;
                     var key = (kp.Item1, kp.Item2, kp.Item3, kq.Item1, kq.Item2, kq.Item3);
                     if (!map.TryGetValue(key, out var e)) map[key] = e = (p, q, new List<V3>());
