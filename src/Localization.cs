@@ -349,7 +349,7 @@ internal class AltFilter : IMessageFilter
     public bool Eat;
     public bool PreFilterMessage(ref Message m)
     {
-        if (m.Msg == 0x105 && (int)m.WParam == 18 && Eat) { Eat = false; return true; }
+        if (m.Msg == 0x105 && (int)m.WParam == (int)Keys.Menu && Eat) { Eat = false; return true; }
         return false;
     }
 }

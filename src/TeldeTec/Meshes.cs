@@ -202,17 +202,17 @@ namespace TeldeTec
 
                 case Shape.Torus:
                 {
-                    int nu = 48, nv = 36; float R = 0.3125f, r = 0.1875f * 2f * 0.5f;
+                    int nu = 48, nv = 36; float R = 0.3125f, r = 0.1875f;
                     V3 pt(int i, int j)
                     {
                         float u = 2 * MathF.PI * i / nu, v = 2 * MathF.PI * j / nv;
                         float c = R + r * MathF.Cos(v);
-                        return P(c * MathF.Cos(u), 0.5f * MathF.Sin(v), c * MathF.Sin(u));
+                        return P(c * MathF.Cos(u), H * MathF.Sin(v), c * MathF.Sin(u));
                     }
                     V3 nrm(int i, int j)
                     {
                         float u = 2 * MathF.PI * i / nu, v = 2 * MathF.PI * j / nv;
-                        return P(0.5f * MathF.Cos(v) * MathF.Cos(u), 0.1875f * MathF.Sin(v), 0.5f * MathF.Cos(v) * MathF.Sin(u)).Normalized;
+                        return P(H * MathF.Cos(v) * MathF.Cos(u), r * MathF.Sin(v), H * MathF.Cos(v) * MathF.Sin(u)).Normalized;
                     }
                     for (int i = 0; i < nu; i++)
                     for (int j = 0; j < nv; j++)
